@@ -45,7 +45,7 @@ namespace Wavesize
                         if (File.Exists(currFile))
                         {
                             // Get only the file name portion of the path.
-                            string currFileName = currFile.Substring(currFile.LastIndexOf("\\") + 1);
+                            string currFileName = currFile.Substring(currFile.LastIndexOf(Path.DirectorySeparatorChar) + 1);
 
                             // Get the size of the file.
                             double currFileSize = new FileInfo(currFile).Length;
@@ -239,7 +239,7 @@ namespace Wavesize
                             // 1,000,000 cap and oldest files of 300,000 and 400,000 stops after
                             // both are deleted, leaving 800,000.
                             double tempFileSize = new FileInfo(file).Length;
-                            string tempFileName = file.Substring(file.LastIndexOf("\\") + 1);
+                            string tempFileName = file.Substring(file.LastIndexOf(Path.DirectorySeparatorChar) + 1);
                             if (isReadOnly == false)
                             {
                                 File.Delete(file);
@@ -257,7 +257,7 @@ namespace Wavesize
                     }
                     catch (Exception outerEx)
                     {
-                        File.AppendAllText(waveShipLog, "Exception detected while evaluating " + currFile.GetFileName().Substring(currFile.GetFileName().LastIndexOf('\\') + 1) + " during DirSize command. Exception Message: " + outerEx.Message + "\r\n");
+                        File.AppendAllText(waveShipLog, "Exception detected while evaluating " + currFile.GetFileName().Substring(currFile.GetFileName().LastIndexOf(Path.DirectorySeparatorChar) + 1) + " during DirSize command. Exception Message: " + outerEx.Message + "\r\n");
                     }
                 }
 
@@ -291,10 +291,8 @@ namespace Wavesize
             {
                 File.AppendAllText(waveShipLog, "- DaysOld - Delete all files older then " + daysOld + " days, in directory " + path + "\r\n");
                 double deleteTotal = 0;
-                // The product is computed in int before it is stored in the long. For example, 60
-                // days gives 5,184,000 seconds. Counts above about 24,855 days exceed the int
-                // range.
-                long seconds = daysOld * 86400; // convert days to seconds.
+                // The product is computed in long. For example, 60 days gives 5,184,000 seconds.
+                long seconds = (long)daysOld * 86400; // convert days to seconds.
                 // The current time is taken once per directory, so every file in this directory is
                 // measured against the same instant.
                 long currentTime = GetUNIXTime(DateTime.Now.ToString());
@@ -307,7 +305,7 @@ namespace Wavesize
                         if (File.Exists(currFile))
                         {
                             // Get only the file name portion of the path.
-                            string currFileName = currFile.Substring(currFile.LastIndexOf("\\") + 1);
+                            string currFileName = currFile.Substring(currFile.LastIndexOf(Path.DirectorySeparatorChar) + 1);
 
                             DateTime fileStamp = new FileInfo(currFile).LastWriteTime;
 
@@ -374,7 +372,7 @@ namespace Wavesize
         static void Main(string[] args)
         {
             // Delete old Waveship.LOG file.
-            waveShipLog = Directory.GetCurrentDirectory() + "\\Waveship.LOG";
+            waveShipLog = Path.Combine(Directory.GetCurrentDirectory(), "Waveship.LOG");
             // Each run starts a fresh log in the working directory, so the log only describes the
             // latest run.
             if(File.Exists(waveShipLog))
@@ -426,7 +424,7 @@ namespace Wavesize
                             // "T2.5MB" gives 2,500,000 bytes, and a bare number is taken as bytes.
                             if (dirSize.ToUpper().Contains("KB"))
                             {
-                                dirSize = dirSize.Substring(0, dirSize.IndexOf('K'));
+                                dirSize = dirSize.Substring(0, dirSize.ToUpper().IndexOf('K'));
 
                                 double tempDirSize;
                                 if(double.TryParse(dirSize, out tempDirSize))
@@ -436,7 +434,7 @@ namespace Wavesize
                             }
                             else if (dirSize.ToUpper().Contains("MB"))
                             {
-                                dirSize = dirSize.Substring(0, dirSize.IndexOf('M'));
+                                dirSize = dirSize.Substring(0, dirSize.ToUpper().IndexOf('M'));
 
                                 double tempDirSize;
                                 if (double.TryParse(dirSize, out tempDirSize))
@@ -446,7 +444,7 @@ namespace Wavesize
                             }
                             else if (dirSize.ToUpper().Contains("GB"))
                             {
-                                dirSize = dirSize.Substring(0, dirSize.IndexOf('G'));
+                                dirSize = dirSize.Substring(0, dirSize.ToUpper().IndexOf('G'));
 
                                 double tempDirSize;
                                 if (double.TryParse(dirSize, out tempDirSize))
@@ -473,7 +471,7 @@ namespace Wavesize
                             // gives 1000 bytes.
                             if (fileSize.ToUpper().Contains("KB"))
                             {
-                                fileSize = fileSize.Substring(0, fileSize.IndexOf('K'));
+                                fileSize = fileSize.Substring(0, fileSize.ToUpper().IndexOf('K'));
 
                                 double tempSize;
                                 if (double.TryParse(fileSize, out tempSize))
@@ -483,7 +481,7 @@ namespace Wavesize
                             }
                             else if (fileSize.ToUpper().Contains("MB"))
                             {
-                                fileSize = fileSize.Substring(0, fileSize.IndexOf('M'));
+                                fileSize = fileSize.Substring(0, fileSize.ToUpper().IndexOf('M'));
 
                                 double tempSize;
                                 if (double.TryParse(fileSize, out tempSize))
@@ -493,7 +491,7 @@ namespace Wavesize
                             }
                             else if (fileSize.ToUpper().Contains("GB"))
                             {
-                                fileSize = fileSize.Substring(0, fileSize.IndexOf('G'));
+                                fileSize = fileSize.Substring(0, fileSize.ToUpper().IndexOf('G'));
 
                                 double tempSize;
                                 if (double.TryParse(fileSize, out tempSize))
