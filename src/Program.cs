@@ -267,6 +267,7 @@ namespace Wavesize
             catch (Exception ex)
             {
                 File.AppendAllText(waveShipLog, "Exception detected during DirSize command. Exception Message: " + ex.Message + "\r\n");
+                nodeList.Clear();
             }
         }
         #endregion
@@ -525,11 +526,11 @@ namespace Wavesize
 
 
                     // Based on the parameters sent execute the proper command.
-                    if(fileSize.Length > 0)
+                    if(double.TryParse(fileSize, out _))
                     {
                         FileSizeCommand(path, currFileSize, recursive);
                     }
-                    else if(dirSize.Length > 0)
+                    else if(double.TryParse(dirSize, out _))
                     {
                         DirectorySizeCommand(path, currDirSize, recursive);
                     }

@@ -124,6 +124,13 @@ namespace Wavesize.Tests
             Run("1KB", data);
             Assert.True(File.Exists(big));
 
+            // A limit whose number does not parse runs no command.
+            foreach (string typo in new[] { "d5", "1KiB", "T1KiB" })
+            {
+                Run(typo, data, "FALSE");
+                Assert.True(File.Exists(big));
+            }
+
             Run("1KB", Path.Combine(work, "missing"), "FALSE");
             Assert.True(File.Exists(big));
             Assert.Contains("Exception detected", Log);
