@@ -93,11 +93,11 @@ namespace Wavesize
         /// </summary>
         private static long GetUNIXTime(string dateTime)
         {
-            DateTime m_date = new DateTime(1970, 1, 1, 0, 0, 0, 0);
+            DateTime unixEpoch = new DateTime(1970, 1, 1, 0, 0, 0, 0);
             DateTime currentDate = new DateTime();
             if (DateTime.TryParse(dateTime, out currentDate))
             {
-                return (long)(currentDate - m_date).TotalSeconds;
+                return (long)(currentDate - unixEpoch).TotalSeconds;
             }
             else
             {
@@ -277,14 +277,14 @@ namespace Wavesize
         /// Deletes writable files whose last-write time is more than daysOld days before the moment
         /// this directory is processed. Subdirectories are handled first.
         /// </summary>
-        private static void DaysOldCommand(string path, int daysOld, bool resursive)
+        private static void DaysOldCommand(string path, int daysOld, bool recursive)
         {
             // Get all the sub directories and recursively call the command.
-            if(resursive)
+            if(recursive)
             {
                 foreach (string childDir in Directory.GetDirectories(path))
                 {
-                    DaysOldCommand(childDir, daysOld, resursive);
+                    DaysOldCommand(childDir, daysOld, recursive);
                 }
             }
 
