@@ -148,20 +148,14 @@ namespace Wavesize
                 if (nodeList[j].GetFileDate() < pivot)
                 {
                     Node temp = nodeList[i];
-
-                    Node tempJ = nodeList[j];
-                    nodeList[i] = tempJ;
-
+                    nodeList[i] = nodeList[j];
                     nodeList[j] = temp;
                     i++;
                 }
             }
 
             Node temp2 = nodeList[i];
-
-            Node temp2High = nodeList[high];
-            nodeList[i] = temp2High;
-
+            nodeList[i] = nodeList[high];
             nodeList[high] = temp2;
             return i;
         }
